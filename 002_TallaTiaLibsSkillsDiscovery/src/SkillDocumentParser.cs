@@ -133,6 +133,51 @@ public sealed partial class SkillDocumentParser
         return true;
     }
 
+    /// <summary>
+    /// Reads the top-level name and description scalars. Broken YAML, an empty front matter and a
+    /// root that is not a mapping all give the unreadable-metadata problem.
+    /// </summary>
+    private static SkillDocumentMetadata ParseYaml(string frontMatter)
+    {
+        YamlMappingNode root;
+        try
+        {
+            var stream = new YamlStream();
+            stream.Load(new StringReader(frontMatter));
+            if (stream.Documents.Count == 0 || stream.Documents[0].RootNode is not YamlMappingNode mapping)
+            {
+                return Unreadable();
+            }
+
+            root = mapping;
+        }
+        catch (YamlException)
+        {
+            return Unreadable();
+        }
+
+        var name = NonEmpty(ReadScalar(root, NameKey));
+        var description = NonEmpty(ReadScalar(root, DescriptionKey));
+        var problems = new List<SkillProblem>();
+        if (name is null)
+        {
+            problems.Add(new SkillProblem("missing-name", "SKILL.md front matter has no name"));
+        }
+
+        if (description is null)
+        {
+            problems.Add(new SkillProblem("missing-description", "SKILL.md front matter has no description"));
+        }
+
+        return new SkillDocumentMetadata(name, description, problems);
+    }
+
+    /// <summary>A key whose value is a list or a mapping reads as absent.</summary>
+    private static string? ReadScalar(YamlMappingNode root, string key) =>
+        root.Children.TryGetValue(new YamlScalarNode(key), out var node) && node is YamlScalarNode scalar
+            ? scalar.Value
+            : null;
+
     private static string? NonEmpty(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     private static SkillDocumentMetadata Missing() => new(

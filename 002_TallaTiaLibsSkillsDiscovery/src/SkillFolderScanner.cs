@@ -74,7 +74,7 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
             skills.Add(ScanSkill(candidate, rootReal, cancellationToken));
         }
 
-        return new SkillFolderScanResult(skills, truncated);
+        return new SkillFolderScanResult(skills, truncated, null);
     }
 
     public Task<SkillFolderScanResult> ScanAsync(
