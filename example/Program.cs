@@ -1,6 +1,8 @@
+using TallaTia.Libs.Core.Discovery;
+using TallaTia.Libs.Core.Process;
 using TallaTia.Libs.Skills.Discovery;
 
-// A host's use of the library: `skills <folder>`.
+// A host's use of the library: `skills <folder>` or `discover <executable name>`.
 if (args is ["skills", var folder])
 {
     var result = await new SkillFolderScanner().ScanAsync(folder);
@@ -23,5 +25,20 @@ if (args is ["skills", var folder])
     return 0;
 }
 
-Console.WriteLine("usage: skills <folder>");
+if (args is ["discover", var name])
+{
+    var descriptor = new CliInstallDescriptor(name, [name]) { VersionArgumentSets = [["--version"]] };
+    var found = await new CliDiscoveryService(new CliExecutableResolver(), new CliProcessManager()).DiscoverAsync(descriptor);
+    Console.WriteLine(found.IsFound
+        ? $"{found.ResolvedPath} source={found.Source} install={found.InstallKind} version={found.Version ?? "-"} failure={found.VersionFailure}"
+        : $"not found: {found.NotFoundReason} (probed {found.ProbedLocations.Count} locations)");
+    foreach (var shadowed in found.ShadowedInstalls)
+    {
+        Console.WriteLine($"  shadowed: {shadowed.Path} source={shadowed.Source} failure={shadowed.VersionFailure}");
+    }
+
+    return found.IsFound ? 0 : 1;
+}
+
+Console.WriteLine("usage: skills <folder> | discover <executable name>");
 return 2;

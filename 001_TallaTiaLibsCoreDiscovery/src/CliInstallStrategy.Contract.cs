@@ -28,7 +28,7 @@ public sealed record CliInstallStrategy(
     /// </summary>
     public IReadOnlyList<string> GetWellKnownDirectories(
         CliPlatform platform,
-        IReadOnlyDictionary<string, string> environment)
+        IReadOnlyDictionary<string, string?> environment)
     {
         ArgumentNullException.ThrowIfNull(environment);
         // A platform outside Platforms yields an empty list rather than unexpanded templates, so
@@ -52,7 +52,7 @@ internal static class CliInstallDirectoryExpander
     internal static IReadOnlyList<string> Expand(
         IEnumerable<string> templates,
         bool isWindows,
-        IReadOnlyDictionary<string, string> environment)
+        IReadOnlyDictionary<string, string?> environment)
     {
         ArgumentNullException.ThrowIfNull(templates);
         ArgumentNullException.ThrowIfNull(environment);
@@ -60,7 +60,7 @@ internal static class CliInstallDirectoryExpander
         // Windows environment names are case-insensitive, so %userprofile% and %USERPROFILE% must
         // hit the same key; other platforms match exactly.
         var comparer = isWindows ? System.StringComparer.OrdinalIgnoreCase : System.StringComparer.Ordinal;
-        var variables = new Dictionary<string, string>(comparer);
+        var variables = new Dictionary<string, string?>(comparer);
         foreach (var variable in environment)
         {
             // Indexer assignment means a later key that collides under the ignore-case comparer
@@ -83,7 +83,7 @@ internal static class CliInstallDirectoryExpander
     private static bool TryExpand(
         string template,
         bool isWindows,
-        IReadOnlyDictionary<string, string> variables,
+        IReadOnlyDictionary<string, string?> variables,
         out string directory)
     {
         directory = string.Empty;
@@ -133,6 +133,6 @@ internal static class CliInstallDirectoryExpander
         return true;
     }
 
-    private static string? GetVariable(IReadOnlyDictionary<string, string> variables, string name) =>
+    private static string? GetVariable(IReadOnlyDictionary<string, string?> variables, string name) =>
         variables.TryGetValue(name, out var value) ? value : null;
 }

@@ -49,7 +49,7 @@ public sealed partial class CliVersionProbe
     public async Task<CliVersionProbeResult> ProbeVersionAsync(
         string executablePath,
         IEnumerable<IReadOnlyList<string>> argumentSets,
-        IReadOnlyDictionary<string, string>? environmentVariables = null,
+        IReadOnlyDictionary<string, string?>? environmentVariables = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(executablePath);
@@ -84,7 +84,7 @@ public sealed partial class CliVersionProbe
     public async Task<string?> TryGetVersionAsync(
         string executablePath,
         IEnumerable<IReadOnlyList<string>> argumentSets,
-        IReadOnlyDictionary<string, string>? environmentVariables = null,
+        IReadOnlyDictionary<string, string?>? environmentVariables = null,
         CancellationToken cancellationToken = default)
     {
         var result = await ProbeVersionAsync(
@@ -98,7 +98,7 @@ public sealed partial class CliVersionProbe
     public async Task<string?> TryGetVersionAsync(
         IEnumerable<string> executableCandidates,
         IEnumerable<IReadOnlyList<string>> argumentSets,
-        IReadOnlyDictionary<string, string>? environmentVariables = null,
+        IReadOnlyDictionary<string, string?>? environmentVariables = null,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(executableCandidates);
@@ -135,7 +135,7 @@ public sealed partial class CliVersionProbe
     private async Task<CliVersionProbeResult> RunVersionCommandAsync(
         string executablePath,
         IReadOnlyList<string> arguments,
-        IReadOnlyDictionary<string, string>? environmentVariables,
+        IReadOnlyDictionary<string, string?>? environmentVariables,
         CancellationToken cancellationToken)
     {
         ProcessResult processResult;
@@ -181,8 +181,8 @@ public sealed partial class CliVersionProbe
             : new CliVersionProbeResult(version, CliVersionProbeFailure.None);
     }
 
-    private static IReadOnlyDictionary<string, string> BuildProbeEnvironment(
-        IReadOnlyDictionary<string, string>? environmentVariables)
+    private static IReadOnlyDictionary<string, string?> BuildProbeEnvironment(
+        IReadOnlyDictionary<string, string?>? environmentVariables)
     {
         // Caller values are copied first, so the launcher entry set below always overrides a
         // caller value for that key.

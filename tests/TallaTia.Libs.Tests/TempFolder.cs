@@ -19,5 +19,13 @@ internal sealed class TempFolder : IDisposable
         return path;
     }
 
+    /// <summary>Writes a shell script with its execute bits set.</summary>
+    public string Script(string relativePath, string body)
+    {
+        var path = Write(relativePath, "#!/bin/sh\n" + body + "\n");
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return path;
+    }
+
     public void Dispose() => Directory.Delete(Path, recursive: true);
 }
