@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TallaTia.Libs.Core.Execution;
 
 namespace TallaTia.Libs.Providers.ClaudeCode;
 

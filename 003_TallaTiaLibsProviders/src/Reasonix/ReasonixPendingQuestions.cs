@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using TallaTia.Libs.Core.Acp;
-using TallaTia.Libs.Core.Providers;
 using Microsoft.Extensions.Logging;
 
 namespace TallaTia.Libs.Providers.Reasonix;
