@@ -158,17 +158,10 @@ public sealed partial class SkillDocumentParser
 
         var name = NonEmpty(ReadScalar(root, NameKey));
         var description = NonEmpty(ReadScalar(root, DescriptionKey));
-        var problems = new List<SkillProblem>();
-        if (name is null)
-        {
-            problems.Add(new SkillProblem("missing-name", "SKILL.md front matter has no name"));
-        }
-
-        if (description is null)
-        {
-            problems.Add(new SkillProblem("missing-description", "SKILL.md front matter has no description"));
-        }
-
+        // The problems are taken from Missing(), so both paths report the same codes and messages.
+        var problems = Missing().Problems
+            .Where(problem => problem.Code == "missing-name" ? name is null : description is null)
+            .ToArray();
         return new SkillDocumentMetadata(name, description, problems);
     }
 
