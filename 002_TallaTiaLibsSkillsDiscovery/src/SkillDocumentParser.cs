@@ -151,7 +151,7 @@ public sealed partial class SkillDocumentParser
 
             root = mapping;
         }
-        catch (YamlException)
+        catch (Exception exception) when (exception is YamlException or InvalidOperationException)
         {
             return Unreadable();
         }

@@ -38,6 +38,7 @@ public sealed class SkillTests
     [Theory]
     [InlineData("---\nname: Review\n---\n", SkillProblemCodes.MissingDescription)]
     [InlineData("---\nname: [a\n---\n", SkillProblemCodes.UnreadableMetadata)]
+    [InlineData("---\nname: [unclosed\ndescription: x\n---\n", SkillProblemCodes.UnreadableMetadata)]
     [InlineData("---\n- a\n- b\n---\n", SkillProblemCodes.UnreadableMetadata)]
     [InlineData("---\nname: Review\n", SkillProblemCodes.UnreadableMetadata)]
     public void ParseContentReportsMetadataProblems(string content, string code)
