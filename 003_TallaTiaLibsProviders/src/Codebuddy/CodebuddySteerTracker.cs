@@ -149,7 +149,7 @@ internal sealed class CodebuddySteerTracker
                 // Steers still awaiting acknowledgment are closed without an outcome; their send
                 // then returns not steerable.
                 if (steer.Accepted)
-                    outcomes.Add((steer.Id, steer.Injected ? CodebuddySteerOutcome.Injected : CodebuddySteerOutcome.Abandoned));
+                    outcomes.Add((steer.Id, steer.Injected ? CodebuddySteerOutcome.Consumed : CodebuddySteerOutcome.NotConsumed));
                 steer.Closed = true;
             }
             // Clearing the lists does not touch the known ids, so reusing an old id stays refused.
