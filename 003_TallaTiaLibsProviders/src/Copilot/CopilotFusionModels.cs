@@ -1,18 +1,4 @@
-using System.Text.Json.Serialization;
-
 namespace TallaTia.Libs.Providers.Copilot;
-
-/// <summary>
-/// Values start at 1, so a default of 0 is not a defined tier; JSON goes through a custom
-/// converter.
-/// </summary>
-[JsonConverter(typeof(CopilotFusionTierJsonConverter))]
-public enum CopilotFusionTier
-{
-    Standard = 1,
-    High = 2,
-    Max = 3,
-}
 
 /// <summary>
 /// NotChecked separates a skipped preflight from a Blocked result.

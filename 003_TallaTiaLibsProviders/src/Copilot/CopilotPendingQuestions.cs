@@ -216,8 +216,9 @@ internal sealed class CopilotPendingQuestions : IDisposable
         finally
         {
             // Runs on every exit path, so the pause clock always stops even when the handler
-            // throws.
+            // throws. Once removed, no completion can cancel the source, so it is released here.
             RemovePending(pending);
+            pending.Source.Dispose();
         }
 
         if (answer is not null)

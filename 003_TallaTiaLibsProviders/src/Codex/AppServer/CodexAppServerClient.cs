@@ -937,6 +937,8 @@ internal sealed class CodexAppServerClient : IAsyncDisposable
 
         if (_userInputHandler is null)
         {
+            // Leaves the registry now, so stopping the turn does not decline it a second time.
+            _serverRequests.TryBeginResponse(key, out _);
             _ = WriteOnceAsync(key, BuildErrorReply(rawId, DeclinedErrorCode, DeclinedMessage));
             return;
         }
