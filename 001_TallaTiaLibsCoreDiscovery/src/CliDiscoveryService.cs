@@ -141,13 +141,13 @@ public sealed class CliDiscoveryService
         }
 
         // When every probe fails, the first candidate still wins with no version, and the failure
-        // shown is the one from the last candidate probed.
+        // shown is its own.
         return BuildResult(
             descriptor,
             attributed,
             0,
             null,
-            failures[^1],
+            failures[0],
             failures,
             probedLocations,
             skippedScripts);

@@ -137,7 +137,7 @@ public sealed class DiscoveryTests
     }
 
     [Fact]
-    public async Task WhenNoCandidateGivesAVersionTheFirstWinsWithTheLastFailure()
+    public async Task WhenNoCandidateGivesAVersionTheFirstWinsWithItsOwnFailure()
     {
         using var folder = new TempFolder();
         var first = folder.Script($"a/{Tool}", "exit 2");
@@ -145,7 +145,8 @@ public sealed class DiscoveryTests
 
         var result = await Discover(Descriptor(), $"{folder.Path}/a{Path.PathSeparator}{folder.Path}/b");
 
-        Assert.Equal((first, null, CliVersionProbeFailure.InvalidOutput), (result.ResolvedPath, result.Version, result.VersionFailure));
+        Assert.Equal((first, null, CliVersionProbeFailure.CommandFailed), (result.ResolvedPath, result.Version, result.VersionFailure));
+        Assert.Equal(CliVersionProbeFailure.InvalidOutput, Assert.Single(result.ShadowedInstalls).VersionFailure);
     }
 
     [Fact]
