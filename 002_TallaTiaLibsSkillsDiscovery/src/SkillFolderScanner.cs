@@ -186,6 +186,16 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
             return new DiscoveredSkill(candidate.Slug, candidate.Path, null, null, null, problems);
         }
 
+        // A walk stopped at a limit may not have reached SKILL.md, so its link is checked here too.
+        string skillFile = Path.Combine(candidate.Path, "SKILL.md");
+        if (walk.Stopped && SkillPathResolver.IsLink(skillFile) &&
+            (!SkillPathResolver.TryResolveRealPath(skillFile, out string skillFileReal) ||
+             !SkillPathResolver.IsWithin(skillFileReal, rootReal)))
+        {
+            walk.UnsafeLinkFound = true;
+            walk.SkillFileUnsafe = true;
+        }
+
         if (walk.UnsafeLinkFound)
         {
             problems.Add(new SkillProblem(
@@ -203,7 +213,7 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
         // A SKILL.md that links outside the root is never opened.
         if (!walk.SkillFileUnsafe)
         {
-            SkillDocumentMetadata document = _parser.ParseFile(Path.Combine(candidate.Path, "SKILL.md"));
+            SkillDocumentMetadata document = _parser.ParseFile(skillFile);
             name = document.Name;
             description = document.Description;
             problems.AddRange(document.Problems);

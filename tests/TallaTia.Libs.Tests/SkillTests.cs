@@ -66,6 +66,26 @@ public sealed class SkillTests
     }
 
     [Fact]
+    public void AnEscapingSkillFileIsNotOpenedWhenTheWalkStopsBeforeIt()
+    {
+        using var root = new TempFolder();
+        using var outside = new TempFolder();
+        var skill = Directory.CreateDirectory(Path.Combine(root.Path, "big")).FullName;
+        File.CreateSymbolicLink(Path.Combine(skill, "SKILL.md"), outside.Write("SKILL.md", GoodSkill));
+        // Sparse files over the byte limit, until the folder lists one before SKILL.md.
+        for (var index = 0; Path.GetFileName(Directory.EnumerateFileSystemEntries(skill).First()) == "SKILL.md"; index++)
+        {
+            using var file = File.Create(Path.Combine(skill, $"part{index}.bin"));
+            file.SetLength(SkillFolderLimits.MaxBytesPerSkill + 1);
+        }
+
+        var scanned = Assert.Single(new SkillFolderScanner().Scan(root.Path).Skills);
+
+        Assert.Null(scanned.Name);
+        Assert.Equal([SkillProblemCodes.UnsafeLink, SkillProblemCodes.TooLarge], scanned.Problems.Select(problem => problem.Code));
+    }
+
+    [Fact]
     public void ScanKeepsTheFirstSkillsByNameAndReportsTruncation()
     {
         using var root = new TempFolder();
