@@ -12,7 +12,7 @@ internal static class CliExecutableNotFoundMessage
     {
         // Any other reason, or a successful lookup with a null reason, gets the caller's message
         // unchanged.
-        if (lookup.NotFoundReason != CliExecutableNotFoundReason.NativeExecutableMissing)
+        if (lookup.NotFoundReason != CliExecutableNotFoundReason.OnlyCommandScriptsFound)
         {
             return baseMessage;
         }
