@@ -42,9 +42,8 @@ internal static class CliLaunchLookup
 
         // 显式路径无效。在报告这个问题之前，先看自动发现是否能找到可用的可执行文件；
         // 平稳降级优先于错误。
-        var discovered = resolver.ResolveProviderExecutable(providerName, candidates, environmentVariables);
         // When discovery also fails, its not-found result is what the caller sees, not a complaint
         // about the explicit path.
-        return discovered;
+        return resolver.ResolveProviderExecutable(providerName, candidates, environmentVariables);
     }
 }

@@ -108,7 +108,6 @@ public sealed partial class CliVersionProbe
         // differing only in case are each probed.
         var candidates = executableCandidates
             .Where(static candidate => !string.IsNullOrWhiteSpace(candidate))
-            .Select(static candidate => candidate)
             .Distinct(StringComparer.Ordinal)
             .ToArray();
         // Materialized once so a lazy sequence is not re-enumerated for every executable.
