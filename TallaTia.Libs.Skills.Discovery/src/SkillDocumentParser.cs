@@ -27,14 +27,14 @@ public sealed partial class SkillDocumentParser
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            return new SkillDocumentMetadata(null, null, [new SkillProblem("unreadable", "SKILL.md cannot be read")]);
+            return new SkillDocumentMetadata(null, null, [new SkillProblem(SkillProblemCodes.Unreadable, "SKILL.md cannot be read")]);
         }
     }
 
     public SkillDocumentMetadata ParseContent(Stream content)
     {
         ArgumentNullException.ThrowIfNull(content);
-        var byteWindow = new byte[32768];
+        var byteWindow = new byte[SkillFolderLimits.MaxFrontMatterBytes];
         var bytesRead = ReadUpTo(content, byteWindow);
         // A window filled exactly to 32768 bytes is treated as possibly truncated, even if the
         // file happens to end there.
@@ -124,8 +124,8 @@ public sealed partial class SkillDocumentParser
         {
             // Unclosed in a full window is reported as oversized; in a short file, as not closed.
             problem = windowFull
-                ? new SkillProblem("oversized-metadata", "SKILL.md front matter is larger than 32 KiB")
-                : new SkillProblem("unreadable-metadata", "SKILL.md front matter is not closed");
+                ? new SkillProblem(SkillProblemCodes.OversizedMetadata, "SKILL.md front matter is larger than 32 KiB")
+                : new SkillProblem(SkillProblemCodes.UnreadableMetadata, "SKILL.md front matter is not closed");
             return false;
         }
 
@@ -160,7 +160,7 @@ public sealed partial class SkillDocumentParser
         var description = NonEmpty(ReadScalar(root, DescriptionKey));
         // The problems are taken from Missing(), so both paths report the same codes and messages.
         var problems = Missing().Problems
-            .Where(problem => problem.Code == "missing-name" ? name is null : description is null)
+            .Where(problem => problem.Code == SkillProblemCodes.MissingName ? name is null : description is null)
             .ToArray();
         return new SkillDocumentMetadata(name, description, problems);
     }
@@ -177,12 +177,12 @@ public sealed partial class SkillDocumentParser
         null,
         null,
         [
-            new SkillProblem("missing-name", "SKILL.md front matter has no name"),
-            new SkillProblem("missing-description", "SKILL.md front matter has no description"),
+            new SkillProblem(SkillProblemCodes.MissingName, "SKILL.md front matter has no name"),
+            new SkillProblem(SkillProblemCodes.MissingDescription, "SKILL.md front matter has no description"),
         ]);
 
     private static SkillDocumentMetadata Unreadable() => new(
         null,
         null,
-        [new SkillProblem("unreadable-metadata", "SKILL.md front matter cannot be read as YAML")]);
+        [new SkillProblem(SkillProblemCodes.UnreadableMetadata, "SKILL.md front matter cannot be read as YAML")]);
 }

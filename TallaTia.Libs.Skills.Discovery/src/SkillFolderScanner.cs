@@ -11,11 +11,10 @@ namespace TallaTia.Libs.Skills.Discovery;
 public sealed class SkillFolderScanner : ISkillFolderScanner
 {
     /// <summary>
-    /// Same pattern as SkillFolderLimits.SlugPattern: 1 to 64 characters, starting with a letter or
-    /// digit.
+    /// 1 to 64 characters, starting with a letter or digit.
     /// </summary>
     private static readonly Regex SlugRegex = new(
-        "^[A-Za-z0-9][A-Za-z0-9._-]{0,63}$",
+        SkillFolderLimits.SlugPattern,
         RegexOptions.CultureInvariant);
 
     /// <summary>
@@ -141,8 +140,8 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
         {
             // The name test repeats the pattern match because enumeration matching can be
             // case-insensitive or match short names.
-            return Directory.EnumerateFileSystemEntries(folder, "SKILL.md", StrictEnumeration)
-                .Any(path => Path.GetFileName(path) == "SKILL.md" && File.Exists(path));
+            return Directory.EnumerateFileSystemEntries(folder, SkillDocumentParser.SkillFileName, StrictEnumeration)
+                .Any(path => Path.GetFileName(path) == SkillDocumentParser.SkillFileName && File.Exists(path));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -157,7 +156,7 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
         // The whole-length check makes sure the match covers the entire folder name.
         if (!match.Success || match.Length != candidate.Slug.Length)
         {
-            problems.Add(new SkillProblem("invalid-slug", "Folder name is not a valid skill name"));
+            problems.Add(new SkillProblem(SkillProblemCodes.InvalidSlug, "Folder name is not a valid skill name"));
         }
 
         // The folder is resolved again here, not trusted from listing time; an escaping skill gets
@@ -167,7 +166,7 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
             !SkillPathResolver.IsWithin(skillReal, rootReal))
         {
             problems.Add(new SkillProblem(
-                "unsafe-link",
+                SkillProblemCodes.UnsafeLink,
                 "Skill folder is a link that points outside the scanned folder"));
             return new DiscoveredSkill(candidate.Slug, candidate.Path, null, null, null, problems);
         }
@@ -182,12 +181,12 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            problems.Add(new SkillProblem("unreadable", "Skill files cannot be read"));
+            problems.Add(new SkillProblem(SkillProblemCodes.Unreadable, "Skill files cannot be read"));
             return new DiscoveredSkill(candidate.Slug, candidate.Path, null, null, null, problems);
         }
 
         // A walk stopped at a limit may not have reached SKILL.md, so its link is checked here too.
-        string skillFile = Path.Combine(candidate.Path, "SKILL.md");
+        string skillFile = Path.Combine(candidate.Path, SkillDocumentParser.SkillFileName);
         if (walk.Stopped && SkillPathResolver.IsLink(skillFile) &&
             (!SkillPathResolver.TryResolveRealPath(skillFile, out string skillFileReal) ||
              !SkillPathResolver.IsWithin(skillFileReal, rootReal)))
@@ -199,13 +198,13 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
         if (walk.UnsafeLinkFound)
         {
             problems.Add(new SkillProblem(
-                "unsafe-link",
+                SkillProblemCodes.UnsafeLink,
                 "Skill contains a link that points outside the scanned folder"));
         }
 
         if (walk.TooLarge)
         {
-            problems.Add(new SkillProblem("too-large", "Skill has more than 500 files or more than 20 MiB"));
+            problems.Add(new SkillProblem(SkillProblemCodes.TooLarge, "Skill has more than 500 files or more than 20 MiB"));
         }
 
         string? name = null;
@@ -251,7 +250,7 @@ public sealed class SkillFolderScanner : ISkillFolderScanner
                 {
                     walk.UnsafeLinkFound = true;
                     // Only the top-level SKILL.md counts; relative paths always use '/'.
-                    if (relativePath == "SKILL.md")
+                    if (relativePath == SkillDocumentParser.SkillFileName)
                     {
                         walk.SkillFileUnsafe = true;
                     }
@@ -409,8 +408,7 @@ internal static class SkillPathResolver
     public static bool IsLink(string path)
     {
         // FileInfo reports LinkTarget for directory links too.
-        FileSystemInfo entry = new FileInfo(path);
-        return entry.LinkTarget is not null;
+        return new FileInfo(path).LinkTarget is not null;
     }
 
     private static bool TryResolve(string absolutePath, int hops, out string realPath)
