@@ -1,144 +1,120 @@
 namespace TallaTia.Libs.Providers.OpenCode;
 
-using System.Text.Json;
-using TallaTia.Libs.Core.Transport;
+using System.Globalization;
 
 /// <summary>
-/// One selectable answer to a question.
+/// User-input helper built on OpenCode's <c>question</c> service.
 /// </summary>
-/// <param name="Label">The answer text.</param>
-/// <param name="Description">Why the option exists; empty when none was supplied.</param>
-public sealed record OpenCodeUserQuestionOption(
-    string Label,
-    string Description);
-
-/// <summary>
-/// One question the model is asking.
-/// </summary>
-/// <param name="Question">The full question text.</param>
-/// <param name="Header">Short label; empty when none was supplied.</param>
-/// <param name="MultiSelect">Whether several options may be chosen at once.</param>
-/// <param name="Options">The offered answers.</param>
-public sealed record OpenCodeUserQuestion(
-    string Question,
-    string Header,
-    bool MultiSelect,
-    IReadOnlyList<OpenCodeUserQuestionOption> Options);
-
-/// <summary>
-/// One pending <c>question</c> request, lifted out of a relayed message. The wire property
-/// names live only in <see cref="TryFromCliMessage"/>, and the host reads
-/// <see cref="RequestId"/> back to answer or reject.
-/// </summary>
-/// <param name="RequestId">Wire <c>requestId</c>; the answer/reject correlation key.</param>
-/// <param name="SessionId">OpenCode session that owns the blocked run.</param>
-/// <param name="ToolCallId">Wire <c>toolCallId</c>, when present.</param>
-/// <param name="Questions">The ordered batch of questions.</param>
-public sealed record OpenCodeUserInputRequest(
-    string RequestId,
-    string SessionId,
-    string? ToolCallId,
-    IReadOnlyList<OpenCodeUserQuestion> Questions)
+public static class OpenCodeUserInput
 {
-    /// <summary>
-    /// The <see cref="CliMessage.Type"/> a pending request is tagged with.
-    /// </summary>
-    public const string MessageType = "question";
+    /// <summary>The question was rejected by the user.</summary>
+    public const string DeclinedMessage = "The user declined to answer this question.";
+
+    /// <summary>The question was not answered within its timeout.</summary>
+    public const string TimeoutMessage = "No answer arrived before the question timed out, so the question was closed.";
+
+    /// <summary>No interactive handler is configured for the turn.</summary>
+    public const string NoHandlerMessage = "The user cannot be asked questions in this run, so the question was closed without an answer.";
+
+    /// <summary>The question turn ended before the user answered.</summary>
+    public const string TurnEndedMessage = "The run ended before the user answered this question.";
 
     /// <summary>
-    /// The OpenCode <c>question</c> tool name.
+    /// Converts an OpenCode question form into a turn-scoped request. Only
+    /// <c>question</c> forms are eligible; other forms are left untouched.
     /// </summary>
-    public const string QuestionToolName = "question";
-
-    /// <summary>
-    /// Reads a pending request out of a relayed message, or returns <see langword="false"/>
-    /// when the message is not one.
-    /// </summary>
-    public static bool TryFromCliMessage(CliMessage message, out OpenCodeUserInputRequest? request)
+    public static bool TryCreateRequest(OpenCodeFormInfo form, out OpenCodeUserInputRequest? request)
     {
-        ArgumentNullException.ThrowIfNull(message);
-
+        ArgumentNullException.ThrowIfNull(form);
         request = null;
-        // The kind check must come first: TryGetProperty throws on a JsonElement that is not an
-        // object.
-        if (message.Type != MessageType || message.Content.ValueKind != JsonValueKind.Object)
+
+        if (!string.Equals(form.Kind, "question", StringComparison.Ordinal) || form.Fields.Count == 0)
         {
             return false;
         }
 
-        var content = message.Content;
-        var requestId = ReadString(content, "requestId");
-        var sessionId = ReadString(content, "sessionId");
-        // Both ids are required, as is a questions array; failing any of these rejects the whole
-        // message.
-        if (string.IsNullOrEmpty(requestId)
-            || string.IsNullOrEmpty(sessionId)
-            || !content.TryGetProperty("questions", out var rawQuestions)
-            || rawQuestions.ValueKind != JsonValueKind.Array)
+        var questions = new List<OpenCodeUserQuestion>(form.Fields.Count);
+        foreach (var field in form.Fields)
         {
-            return false;
-        }
-
-        var questions = new List<OpenCodeUserQuestion>();
-        // An empty array still yields a request, with zero questions.
-        foreach (var rawQuestion in rawQuestions.EnumerateArray())
-        {
-            var questionText = ReadString(rawQuestion, "question");
-            // A non-object entry also reads as null here. One bad question rejects the whole
-            // message rather than being dropped, because answers are keyed by question text.
-            if (string.IsNullOrEmpty(questionText))
+            // A question's text prefers the description and falls back to the title; a field with
+            // neither makes the whole form ineligible, not just that field.
+            var text = FirstNonEmpty(field.Description, field.Title);
+            if (text is null)
             {
                 return false;
             }
 
-            var options = new List<OpenCodeUserQuestionOption>();
-            if (rawQuestion.TryGetProperty("options", out var rawOptions)
-                && rawOptions.ValueKind == JsonValueKind.Array)
-            {
-                // A missing or non-array options value gives an empty list; an option lacking a
-                // label is kept with an empty one.
-                foreach (var rawOption in rawOptions.EnumerateArray())
-                {
-                    options.Add(new OpenCodeUserQuestionOption(
-                        ReadString(rawOption, "label") ?? string.Empty,
-                        ReadString(rawOption, "description") ?? string.Empty));
-                }
-            }
-
+            var options = field.Options.Select(option => new OpenCodeUserQuestionOption(
+                FirstNonEmpty(option.Label, option.Value) ?? string.Empty,
+                option.Description ?? string.Empty)).ToArray();
             questions.Add(new OpenCodeUserQuestion(
-                questionText,
-                ReadString(rawQuestion, "header") ?? string.Empty,
-                rawQuestion.TryGetProperty("multiSelect", out var multiSelect)
-                    && multiSelect.ValueKind == JsonValueKind.True,
+                text,
+                field.Title ?? string.Empty,
+                string.Equals(field.Type, "multiselect", StringComparison.Ordinal),
                 options));
         }
 
         request = new OpenCodeUserInputRequest(
-            requestId,
-            sessionId,
-            ReadString(content, "toolCallId"),
+            form.Id,
+            form.SessionId ?? string.Empty,
+            form.Metadata?.Tool?.Id,
             questions);
         return true;
     }
 
-    /// <summary>
-    /// Null for a non-object element, a missing property or a non-string value, so JSON null and
-    /// absence read the same.
-    /// </summary>
-    private static string? ReadString(JsonElement element, string propertyName) =>
-        element.ValueKind == JsonValueKind.Object
-            && element.TryGetProperty(propertyName, out var value)
-            && value.ValueKind == JsonValueKind.String
-                ? value.GetString()
-                : null;
-}
+    internal static IReadOnlyDictionary<string, object> CreateFormAnswer(
+        OpenCodeUserInputRequest request,
+        OpenCodeUserInputResponse response)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(response);
 
-/// <summary>
-/// The host's answer to a pending <see cref="OpenCodeUserInputRequest"/>, keyed by each
-/// question's text.
-/// </summary>
-/// <param name="Answers">
-/// One entry per question: its text as asked, mapped to the selected option labels.
-/// </param>
-public sealed record OpenCodeUserInputResponse(
-    IReadOnlyDictionary<string, IReadOnlyList<string>> Answers);
+        var answer = new Dictionary<string, object>(StringComparer.Ordinal);
+        // Field keys are positional, so question index i maps to "q{i}"; the order of
+        // request.Questions must match the form's field order, which TryCreateRequest keeps.
+        for (var index = 0; index < request.Questions.Count; index++)
+        {
+            var question = request.Questions[index];
+            // Answers are looked up by question text, so two questions with identical text receive
+            // the same selected values.
+            if (response.Answers is null ||
+                !response.Answers.TryGetValue(question.Question, out var selectedValues) ||
+                selectedValues is null)
+            {
+                continue;
+            }
+
+            // Blank entries are dropped, and a question whose answers are all blank gets no key at
+            // all rather than an empty value.
+            var values = selectedValues.Where(value => !string.IsNullOrWhiteSpace(value)).ToArray();
+            if (values.Length == 0)
+            {
+                continue;
+            }
+
+            // Multi-select questions keep a list of values, while single-select joins them; for
+            // example, "a" and "b" become "a, b".
+            answer[FieldKey(index)] = question.MultiSelect ? values.ToList() : string.Join(", ", values);
+        }
+
+        return answer;
+    }
+
+    internal static string FieldKey(int index) => "q" + index.ToString(CultureInfo.InvariantCulture);
+
+    internal static void ValidateQuestionTimeout(TimeSpan questionTimeout, string parameterName)
+    {
+        // Timeout.InfiniteTimeSpan is negative, so it must be excepted before the non-positive
+        // check rejects zero and other negative spans.
+        if (questionTimeout != Timeout.InfiniteTimeSpan && questionTimeout <= TimeSpan.Zero)
+        {
+            throw new ArgumentOutOfRangeException(
+                parameterName,
+                questionTimeout,
+                "QuestionTimeout must be positive or Timeout.InfiniteTimeSpan.");
+        }
+    }
+
+    private static string? FirstNonEmpty(params string?[] values) =>
+        values.FirstOrDefault(static value => !string.IsNullOrWhiteSpace(value));
+}
