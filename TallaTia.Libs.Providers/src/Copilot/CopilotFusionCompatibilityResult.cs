@@ -1,21 +1,22 @@
-using GitHub.Copilot.SDK;
-
 namespace TallaTia.Libs.Providers.Copilot;
 
 /// <summary>
-/// Pairs a compatibility status with the message that explains it to the caller.
+/// Outcome of a compatibility check; Message always carries the diagnostic code, versions and any
+/// reasons, even when the request is supported.
 /// </summary>
-internal sealed record CopilotFusionCompatibilityResult(
+internal readonly record struct CopilotFusionCompatibilityResult(
     CopilotFusionCompatibilityStatus Status,
-    string Message);
+    string Message)
+{
+    /// <summary>
+    /// Unknown counts as not runnable, so an unverified environment is refused like an unsupported
+    /// one.
+    /// </summary>
+    public bool CanRun => Status == CopilotFusionCompatibilityStatus.Supported;
+}
 
 /// <summary>
 /// Derives from InvalidOperationException, so existing handlers for that type also catch it.
 /// </summary>
-internal sealed class CopilotFusionCompatibilityException : InvalidOperationException
-{
-    public CopilotFusionCompatibilityException(string message, Exception? innerException = null)
-        : base(message, innerException)
-    {
-    }
-}
+internal sealed class CopilotFusionCompatibilityException(string message, Exception? innerException = null)
+    : InvalidOperationException(message, innerException);
