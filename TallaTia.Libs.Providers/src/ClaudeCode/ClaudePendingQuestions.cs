@@ -140,7 +140,7 @@ internal sealed class ClaudePendingQuestions : IDisposable
             var answer = await handlerTask.WaitAsync(handlerSource.Token).ConfigureAwait(false);
             // A null answer is denied rather than allowed with an empty answer map.
             response = answer is null
-                ? ClaudeControlProtocol.BuildDenyResponse(request.RequestId, "The user gave no answer.")
+                ? ClaudeControlProtocol.BuildDenyResponse(request.RequestId, ClaudeControlProtocol.NoAnswerMessage)
                 : ClaudeControlProtocol.BuildAllowResponse(request.RequestId, request.Input, answer.Answers);
         }
         catch (OperationCanceledException) when (_callerToken.IsCancellationRequested)
@@ -160,13 +160,13 @@ internal sealed class ClaudePendingQuestions : IDisposable
         catch (OperationCanceledException) when (handlerSource.IsCancellationRequested)
         {
             // Reached only when the handler's own timeout elapsed.
-            response = ClaudeControlProtocol.BuildDenyResponse(request.RequestId, "No answer was received from the user in time.");
+            response = ClaudeControlProtocol.BuildDenyResponse(request.RequestId, ClaudeControlProtocol.QuestionTimedOutMessage);
         }
         catch (Exception exception)
         {
             response = ClaudeControlProtocol.BuildDenyResponse(
                 request.RequestId,
-                string.IsNullOrWhiteSpace(exception.Message) ? "The user gave no answer." : "The question handler failed: " + exception.Message);
+                string.IsNullOrWhiteSpace(exception.Message) ? ClaudeControlProtocol.NoAnswerMessage : "The question handler failed: " + exception.Message);
         }
 
         // Resolved before the write so a slow or failing write cannot keep the question counted as
@@ -182,7 +182,7 @@ internal sealed class ClaudePendingQuestions : IDisposable
         try
         {
             await _writer.SendAsync(
-                ClaudeControlProtocol.BuildDenyResponse(request.RequestId, "The run was cancelled before the user answered."),
+                ClaudeControlProtocol.BuildDenyResponse(request.RequestId, ClaudeControlProtocol.QuestionCancelledMessage),
                 denySource.Token).ConfigureAwait(false);
         }
         catch (Exception)

@@ -61,7 +61,7 @@ internal static class DshImagePromptPlanner
                 attachment.MediaType,
                 attachment.Bytes.Length,
                 false,
-                "inline_rejected"))
+                DshImageDeliveryReasons.InlineRejected))
             .ToArray();
 
         return new DshImagePromptPlan(
@@ -89,30 +89,30 @@ internal static class DshImagePromptPlanner
         // Checks run in a fixed order, so each image reports only the first limit it breaks.
         if (!connectionSupportsImages)
         {
-            return "connection_not_advertised";
+            return DshImageDeliveryReasons.ConnectionNotAdvertised;
         }
 
         if (!AcpImageInputLimits.IsAllowedMediaType(attachment.MediaType))
         {
-            return "unsupported_media_type";
+            return DshImageDeliveryReasons.UnsupportedMediaType;
         }
 
         // Per-image cap of 5 MiB (5 × 1024 × 1024); a file of exactly that size still goes inline.
         if (attachment.Bytes.Length > 5242880L)
         {
-            return "image_too_large";
+            return DshImageDeliveryReasons.ImageTooLarge;
         }
 
         // At most 10 images go inline; the 11th and later fall back to the manifest.
         if (inlineCount >= 10)
         {
-            return "image_count_limit";
+            return DshImageDeliveryReasons.ImageCountLimit;
         }
 
         // Running total cap of 20 MiB; e.g. four 5 MiB images fill it exactly, and a fifth of any
         // size is listed instead.
         return inlineBytes + attachment.Bytes.Length > 20971520L
-            ? "total_size_limit"
+            ? DshImageDeliveryReasons.TotalSizeLimit
             : null;
     }
 

@@ -135,7 +135,7 @@ internal sealed class OpenCodeQuestionScope : IDisposable
             await _client.CancelFormAsync(
                 _sessionId,
                 form.Id,
-                "The user cannot be asked questions in this run, so the question was closed without an answer.",
+                OpenCodeUserInput.NoHandlerMessage,
                 cancellationToken).ConfigureAwait(false);
             return;
         }
@@ -145,7 +145,7 @@ internal sealed class OpenCodeQuestionScope : IDisposable
             await _client.CancelFormAsync(
                 _sessionId,
                 form.Id,
-                "The user declined to answer this question.",
+                OpenCodeUserInput.DeclinedMessage,
                 cancellationToken).ConfigureAwait(false);
             return;
         }
@@ -187,7 +187,7 @@ internal sealed class OpenCodeQuestionScope : IDisposable
             {
                 await CancelBestEffortAsync(
                     formId,
-                    "The run ended before the user answered this question.",
+                    OpenCodeUserInput.TurnEndedMessage,
                     independent.Token).ConfigureAwait(false);
             }
         }
@@ -254,7 +254,7 @@ internal sealed class OpenCodeQuestionScope : IDisposable
                     await _client.CancelFormAsync(
                             _sessionId,
                             formId,
-                            "No answer arrived before the question timed out, so the question was closed.",
+                            OpenCodeUserInput.TimeoutMessage,
                             settle.Token)
                         .ConfigureAwait(false);
                     return;
@@ -265,7 +265,7 @@ internal sealed class OpenCodeQuestionScope : IDisposable
                     await _client.CancelFormAsync(
                             _sessionId,
                             formId,
-                            "The user declined to answer this question.",
+                            OpenCodeUserInput.DeclinedMessage,
                             settle.Token)
                         .ConfigureAwait(false);
                     return;
@@ -282,7 +282,7 @@ internal sealed class OpenCodeQuestionScope : IDisposable
                     await _client.CancelFormAsync(
                             _sessionId,
                             formId,
-                            "The user declined to answer this question.",
+                            OpenCodeUserInput.DeclinedMessage,
                             settle.Token)
                         .ConfigureAwait(false);
                 }

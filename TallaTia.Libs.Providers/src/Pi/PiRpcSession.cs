@@ -195,16 +195,16 @@ internal sealed class PiRpcSession
 
         switch (PiRpcProtocol.ReadString(record, "type"))
         {
-            case "response":
+            case PiRpcProtocol.ResponseType:
                 return await HandleResponseAsync(record, cancellationToken).ConfigureAwait(false);
-            case "extension_ui_request":
+            case PiRpcProtocol.ExtensionUiRequestType:
                 return await HandleDialogAsync(record, cancellationToken).ConfigureAwait(false);
-            case "agent_settled":
+            case PiRpcProtocol.AgentSettledType:
                 // Only agent_settled ends the read loop on success. agent_end just closes the
                 // steering window, because further records can still follow it.
                 _settled = true;
                 return LineResult.End;
-            case "agent_end":
+            case PiRpcProtocol.AgentEndType:
                 _steerTracker.CloseWindow();
                 return LineResult.From(_eventState.ProcessOutputLine(line));
         }
@@ -221,12 +221,12 @@ internal sealed class PiRpcSession
     private async Task<LineResult> HandleResponseAsync(JsonElement response, CancellationToken cancellationToken)
     {
         var correlationId = PiRpcProtocol.ReadString(response, "id");
-        if (correlationId == "tallatia-get-state")
+        if (correlationId == PiRpcProtocol.StateRequestId)
         {
             return await HandleStateResponseAsync(response, cancellationToken).ConfigureAwait(false);
         }
 
-        if (correlationId == "tallatia-prompt")
+        if (correlationId == PiRpcProtocol.PromptRequestId)
         {
             return HandlePromptResponse(response);
         }
@@ -277,7 +277,7 @@ internal sealed class PiRpcSession
 
         // An extension that claimed the prompt outright started no turn at all, so nothing will settle.
         if (response.TryGetProperty("data", out var data)
-            && string.Equals(PiRpcProtocol.ReadString(data, "disposition"), "handled", StringComparison.Ordinal))
+            && string.Equals(PiRpcProtocol.ReadString(data, "disposition"), PiRpcProtocol.DispositionHandled, StringComparison.Ordinal))
         {
             _promptHandled = true;
             return LineResult.End;
@@ -303,7 +303,7 @@ internal sealed class PiRpcSession
             return LineResult.None;
         }
 
-        var dialog = new CliMessage("extension_ui_request", request);
+        var dialog = new CliMessage(PiRpcProtocol.ExtensionUiRequestType, request);
         // Only "input" dialogs reach the caller, and only when a handler is configured. With the
         // default handler that declines every question, those would never be shown.
         if (_settings.UserInputHandler is not null
